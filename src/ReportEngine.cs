@@ -26,7 +26,7 @@ namespace BeldaVo
         /// <summary>
         /// Every report URL is this base followed by the HTML name and the query string.
         /// </summary>
-        private static readonly string BASEURLHttps = "https://reports.example/helpandsupport/";
+        private static readonly string BASEURLHttps = Properties.Settings.Default.ReportServer + "helpandsupport/";
         /// <summary>
         /// Offline .rpt files live here. The trailing backslash is required, because file names are
         /// appended without a separator.

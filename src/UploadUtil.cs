@@ -16,7 +16,7 @@ namespace BeldaVo
         /// Reports go here over FTP, under "&lt;root&gt;/&lt;UUID&gt;/" as built by the
         /// constructor.
         /// </summary>
-        static readonly string HOST = "ftp://reports.example/";
+        static readonly string HOST = Properties.Settings.Default.FtpServer;
         /// <summary>
         /// Keyed by the full per-machine base URL, so every instance with the same root and UUID
         /// shares one folder check. The value stays false until a check or create succeeds, and a
@@ -101,7 +101,7 @@ namespace BeldaVo
             keyValues["action"] = "1";
             try
             {
-                return UploadFileEx(sourceFile, "https://reports.example/BeldaVo/", "FileUpload1", "", keyValues, cookies).Contains("file saved successfully!");
+                return UploadFileEx(sourceFile, Properties.Settings.Default.ReportServer + "BeldaVo/", "FileUpload1", "", keyValues, cookies).Contains("file saved successfully!");
             }
             catch (Exception e)
             {
@@ -126,7 +126,7 @@ namespace BeldaVo
             keyValues["action"] = "1";
             try
             {
-                return UploadStringEx(fileContent, fileName, "https://reports.example/BeldaVo/", "FileUpload1", "", keyValues, cookies).Contains("file saved successfully!");
+                return UploadStringEx(fileContent, fileName, Properties.Settings.Default.ReportServer + "BeldaVo/", "FileUpload1", "", keyValues, cookies).Contains("file saved successfully!");
             }
             catch (Exception e)
             {

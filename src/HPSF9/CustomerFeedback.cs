@@ -2,6 +2,7 @@ using System;
 using System.Xml.XPath;
 using System.Web;
 using Microsoft.Win32;
+using IXVEVO.SupportFramework.Common.Utilities;
 
 namespace BeldaVo.HPSF9
 {

@@ -12,5 +12,23 @@ namespace BeldaVo.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://reports.example/")]
+        public string ReportServer {
+            get {
+                return ((string)(this["ReportServer"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("ftp://reports.example/")]
+        public string FtpServer {
+            get {
+                return ((string)(this["FtpServer"]));
+            }
+        }
     }
 }

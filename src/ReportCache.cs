@@ -84,8 +84,10 @@ namespace BeldaVo
                                 AppSecurity.AddDirectorySecurity(FolderName, FileSystemRights.FullControl, AccessControlType.Allow);
                             }
                             string path = CacheFolder + @"\" + appname + "\\" + Path.GetFileName(file);
-                            // Throws if a file of the same name already exists in the cache
-                            // folder. The outer catch then stops processing the remaining files.
+                            // A file of the same name already in the cache folder would make the
+                            // move throw, so this file stays in the cee folder for a later run.
+                            if (File.Exists(path))
+                                continue;
                             File.Move(file, path);
                             try
                             {
@@ -344,9 +346,10 @@ namespace BeldaVo
         }
 
         /// <summary>
-        /// The first file becomes the base document. The fourth root child of each later file is
-        /// appended to it, and that child's last attribute is set to a running index. The folder is
-        /// then deleted whether or not the report was sampled for upload.
+        /// The first file that parses becomes the base document. The fourth root child of each
+        /// later file is appended to it, and that child's last attribute is set to a running index.
+        /// A file that does not parse or has fewer than four root children is skipped. The folder
+        /// is then deleted whether or not the report was sampled for upload.
         /// </summary>
         private void AggregateReports(string folder)
         {
@@ -359,6 +362,8 @@ namespace BeldaVo
                 if (filecounter == 0)
                 {
                     mainXMlFile = GetXdocumentFromFile(file);
+                    if (mainXMlFile == null || mainXMlFile.Root.Elements().Count() < 4)
+                        continue;
                     firstfile = true;
                     // Indexes for appended entries start at 4, because the increment below follows
                     // immediately. With the limit of 95, at most 91 further files (indexes 4 to
@@ -368,10 +373,9 @@ namespace BeldaVo
                 else if (filecounter < 95)
                 {
                     XDocument xdoc = GetXdocumentFromFile(file);
-                    // A later file that cannot be parsed yields a null document here. The
-                    // exception escapes AggregateReports, so that folder is neither uploaded nor
-                    // deleted in this run.
-                    XElement app = xdoc.Root.Elements().ElementAt(3);
+                    XElement app = xdoc == null ? null : xdoc.Root.Elements().ElementAtOrDefault(3);
+                    if (app == null)
+                        continue;
                     app.LastAttribute.Value = filecounter.ToString();
                     if (mainXMlFile != null)
                         mainXMlFile.Root.Add(app);
@@ -393,10 +397,9 @@ namespace BeldaVo
                 if (SendReport(appname))
                 {
                     string ceepath = CeePath + @"\" + chkSum.ToString() + ".cee";
-                    // File.Copy without overwrite throws if a .cee file with this checksum already
-                    // exists. The folder is then not deleted, and the merge is retried on a later
-                    // run.
-                    File.Copy(filename, ceepath);
+                    // A .cee file with this checksum already holds the same merged content, so it
+                    // is overwritten.
+                    File.Copy(filename, ceepath, true);
                     AppSecurity.AddFileSecurity(ceepath, FileSystemRights.FullControl, AccessControlType.Allow);
                     //To Save the copy in archived folder.
                     try
@@ -407,14 +410,14 @@ namespace BeldaVo
                     }
                     catch { }  
                 }
-
-                Directory.Delete(folder, true);
             }
+
+            Directory.Delete(folder, true);
         }
 
         /// <summary>
         /// Sampling decision for uploading a merged report. Next(0, 100) yields 0 to 99, and the
-        /// comparison is inclusive. A percentage of 10 therefore accepts 11 of 100 values, and 99
+        /// comparison is exclusive. A percentage of 10 therefore accepts 10 of 100 values, and 100
         /// or more always accepts. An unknown application, or a percentage of 0, never uploads.
         /// </summary>
         private bool SendReport(string appname)
@@ -439,7 +442,7 @@ namespace BeldaVo
                     // repeat the same outcome.
                     Random rndNumber = new Random();
                     int randomnumber = rndNumber.Next(0, 100);
-                    if (randomnumber <= Perc)
+                    if (randomnumber < Perc)
                         return true;
                     else
                         return false;

@@ -110,8 +110,8 @@ namespace BeldaVo
             try
             {
                 if (DebugLog.IsDebug) DebugLog.LogDebugMessage("API is called: " + htmlName + query.ToString(), DebugLog.IndentType.None);
-                // A query that is not a string skips every step and still reaches the final
-                // "return true".
+                // A query that is not a string skips every step and reaches the final
+                // "return false".
                 if (query is string)
                 {
                     string tempQuery = query as string;
@@ -200,9 +200,9 @@ namespace BeldaVo
                 CreateReportTaskIfNeeded();
             }
 
-            // This is reached only after an exception or with a non-string query. It reports
-            // success even though nothing was sent or cached.
-            return true;
+            // This is reached only after an exception or with a non-string query, so the report
+            // may have been neither sent nor cached.
+            return false;
         }
 
         /// <summary>
@@ -491,6 +491,8 @@ namespace BeldaVo
             }
             catch (WebException ex)
             {
+                // The error response is closed in finally.
+                response = ex.Response;
                 // A 404 counts as delivered, so the report is neither cached nor retried.
                 if (ex.Response != null && ex.Response is HttpWebResponse && ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.NotFound)
                 {
@@ -537,7 +539,7 @@ namespace BeldaVo
 
                 string tempQuery = query;
 
-                // A null query throws here. The catch below then returns true without caching
+                // A null query throws here. The catch below then returns false without caching
                 // anything.
                 if (!tempQuery.StartsWith("?"))
                     tempQuery = "?" + tempQuery;
@@ -608,7 +610,7 @@ namespace BeldaVo
                 CreateReportTaskIfNeeded();
             }
 
-            return true;
+            return false;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace BeldaVo
     internal class UploadUtil
     {
         /// <summary>
-        /// Reports go here over FTP, under "&lt;root&gt;/&lt;UUID&gt;/" as built by the
+        /// Reports go here over FTP with TLS, under "&lt;root&gt;/&lt;UUID&gt;/" as built by the
         /// constructor.
         /// </summary>
         static readonly string HOST = Properties.Settings.Default.FtpServer;
@@ -165,9 +165,10 @@ namespace BeldaVo
                         return false;
                     }
                     string folder = fileName.EndsWith(".cee") ? TestMode.CeeFolder : TestMode.IISFolder;
-                    // File.Copy with no overwrite throws if a file of that name is already queued.
-                    // Nothing in this branch catches it.
-                    File.Copy(sourceFile, folder + fileName);
+                    // A file of that name is already queued, or is the queued file itself when the
+                    // backlog is sent, so there is nothing to copy.
+                    if (!File.Exists(folder + fileName))
+                        File.Copy(sourceFile, folder + fileName);
                     // Gives BUILTIN\Users full control over the queued copy, so the file can be
                     // replaced or deleted whoever runs the next attempt.
                     Report_Cache.AppSecurity.AddFileSecurity(folder + fileName, FileSystemRights.FullControl, AccessControlType.Allow);
@@ -201,7 +202,7 @@ namespace BeldaVo
                     }
                     return false;
                 }
-                using (WebClient client = new WebClient())
+                using (WebClient client = new FtpsWebClient())
 				{
                     if (_UseEmptyProxy)
                     {
@@ -230,7 +231,8 @@ namespace BeldaVo
                             if (isUploadFolderReady)
                             {
                                 string folder = fileName.EndsWith(".cee") ? TestMode.CeeFolder : TestMode.IISFolder;
-                                File.Copy(sourceFile, folder + fileName);
+                                if (!File.Exists(folder + fileName))
+                                    File.Copy(sourceFile, folder + fileName);
                                 Report_Cache.AppSecurity.AddFileSecurity(folder + fileName, FileSystemRights.FullControl, AccessControlType.Allow);
                             }
                             return false;
@@ -297,7 +299,7 @@ namespace BeldaVo
 
 			try
 			{
-                using (WebClient client = new WebClient())
+                using (WebClient client = new FtpsWebClient())
                 {
                     if (_UseEmptyProxy)
                     {
@@ -399,6 +401,7 @@ namespace BeldaVo
             {
                     FtpWebRequest request = (FtpWebRequest)WebRequest.Create(_BaseURL);
                     request.Credentials = new NetworkCredential(TestMode.ReportUser, TestMode.ReportPassword);
+                    request.EnableSsl = true;
                     request.Method = WebRequestMethods.Ftp.ListDirectory;
                     using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
                     {
@@ -431,6 +434,7 @@ namespace BeldaVo
 			{
 				FtpWebRequest request = (FtpWebRequest)WebRequest.Create(_BaseURL);
 				request.Credentials = new NetworkCredential(TestMode.ReportUser, TestMode.ReportPassword);
+				request.EnableSsl = true;
 				request.Method = WebRequestMethods.Ftp.MakeDirectory;
 				using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
 				{
@@ -517,20 +521,21 @@ namespace BeldaVo
 
 
 
-                Stream requestStream = webrequest.GetRequestStream();
+                using (Stream requestStream = webrequest.GetRequestStream())
+                {
+                    // Write out our post header
+                    requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
 
-                // Write out our post header
-                requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
+                    // Write out the file contents
+                    byte[] buffer = new Byte[checked((uint)Math.Min(4096,
+                                     (int)fileStream.Length))];
+                    int bytesRead = 0;
+                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
+                        requestStream.Write(buffer, 0, bytesRead);
 
-                // Write out the file contents
-                byte[] buffer = new Byte[checked((uint)Math.Min(4096,
-                                 (int)fileStream.Length))];
-                int bytesRead = 0;
-                while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
-                    requestStream.Write(buffer, 0, bytesRead);
-
-                // Write out the trailing boundary
-                requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+                    // Write out the trailing boundary
+                    requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+                }
             }
             // Send the POST to the server
             using (WebResponse response = webrequest.GetResponse())
@@ -600,10 +605,12 @@ namespace BeldaVo
             long length = postHeaderBytes.Length + fileBytes.Length + boundaryBytes.Length;
 
             webrequest.ContentLength = length;
-            Stream requestStream = webrequest.GetRequestStream();
-            requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
-            requestStream.Write(fileBytes, 0, fileBytes.Length);
-            requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+            using (Stream requestStream = webrequest.GetRequestStream())
+            {
+                requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
+                requestStream.Write(fileBytes, 0, fileBytes.Length);
+                requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
+            }
             // Send the POST to the server
             using (WebResponse response = webrequest.GetResponse())
             {
@@ -649,5 +656,18 @@ namespace BeldaVo
             return string.Empty;
         }
 
+        /// <summary>
+        /// A WebClient whose FTP requests log in and transfer over TLS, so the login is not sent
+        /// in plain text.
+        /// </summary>
+        private class FtpsWebClient : WebClient
+        {
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                FtpWebRequest request = (FtpWebRequest)base.GetWebRequest(address);
+                request.EnableSsl = true;
+                return request;
+            }
+        }
     }
 }

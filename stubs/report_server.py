@@ -3,9 +3,10 @@
 
 HTTP: GET /helpandsupport/... is answered 200 and recorded in DATA/requests.log (the path with
 its query, then the request headers, on one line); POST /BeldaVo/?type=T&folder=F saves the
-multipart file part as DATA/T/F/<filename>. FTP (pyftpdlib): one user, home DATA, writable.
+multipart file part as DATA/T/F/<filename>. FTP (pyftpdlib): one user, home DATA, writable;
+TLS (explicit, with the certificate CERT and its key KEY) is required for login and transfers.
 
-Usage: /usr/bin/python3 report_server.py HTTP_PORT FTP_PORT DATA USER PASSWORD
+Usage: /usr/bin/python3 report_server.py HTTP_PORT FTP_PORT DATA USER PASSWORD CERT KEY
 """
 import email.parser
 import email.policy
@@ -16,10 +17,10 @@ import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 from pyftpdlib.authorizers import DummyAuthorizer
-from pyftpdlib.handlers import FTPHandler
+from pyftpdlib.handlers import TLS_FTPHandler
 from pyftpdlib.servers import FTPServer
 
-http_port, ftp_port, data, user, password = sys.argv[1:6]
+http_port, ftp_port, data, user, password, cert, key = sys.argv[1:8]
 lock = threading.Lock()
 
 
@@ -65,7 +66,9 @@ for root in ("IIS", "Vertica"):
     os.makedirs(os.path.join(data, root), exist_ok=True)
 authorizer = DummyAuthorizer()
 authorizer.add_user(user, password, data, perm="elradfmwMT")
-FTPHandler.authorizer = authorizer
-ftp = FTPServer(("127.0.0.1", int(ftp_port)), FTPHandler)
+TLS_FTPHandler.authorizer = authorizer
+TLS_FTPHandler.certfile, TLS_FTPHandler.keyfile = cert, key
+TLS_FTPHandler.tls_control_required = TLS_FTPHandler.tls_data_required = True
+ftp = FTPServer(("127.0.0.1", int(ftp_port)), TLS_FTPHandler)
 threading.Thread(target=ftp.serve_forever, daemon=True).start()
 ThreadingHTTPServer(("127.0.0.1", int(http_port)), Handler).serve_forever()

@@ -21,7 +21,7 @@ namespace BeldaVo.HPSF9
                 sessionId = Guid.NewGuid().ToString();
             }
             String footprint = "?SessionId=" + HttpUtility.UrlEncode(sessionId) + "&UUID=" + HttpUtility.UrlEncode(CommonUtil.UUID)+ "&OS=" + HPSFApp.OSVersion + "&Pname=" + HttpUtility.UrlEncode(CommonUtil.ProductName )
-            + "&Cc=" + HPSFApp.HPSFCountry + "&Mfr=" + HPSFApp.GetManufacturer () + "&Lc=" + HPSFApp.MappedLanguageCode+query;
+            + "&Cc=" + HPSFApp.HPSFCountry + "&Mfr=" + HttpUtility.UrlEncode(HPSFApp.GetManufacturer ()) + "&Lc=" + HPSFApp.MappedLanguageCode+query;
             return ReportEngine.SendReport("CustomerFeedback.html", footprint);
         } 
     }

@@ -20,11 +20,14 @@ namespace BeldaVo.Report_Cache
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool MoveFileEx(string lpExistingFileName, string lpNewFileName, MoveFileExFlags dwFlags);
 
-        // To create a hard link you can also use MoveFileEx with the MOVEFILE_CREATE_HARDLINK 
-        // option. This way you can create a hard link without restarting the system.
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        static extern bool CreateHardLink(string lpFileName, string lpExistingFileName, IntPtr lpSecurityAttributes);
+
+        // MoveFileEx's MOVEFILE_CREATE_HARDLINK flag is reserved, so the link is made with
+        // CreateHardLink. This way you can create a hard link without restarting the system.
         public static bool Win32CreateHardLink(string NewFileName, string ExistingFileName)
         {
-            return MoveFileEx(ExistingFileName, NewFileName, MoveFileExFlags.MOVEFILE_CREATE_HARDLINK);
+            return CreateHardLink(NewFileName, ExistingFileName, IntPtr.Zero);
         }
 
         /// <summary>
@@ -39,6 +42,9 @@ namespace BeldaVo.Report_Cache
 
         [DllImport("kernel32", CharSet=CharSet.Unicode, SetLastError = true ) ]
         private static extern bool FindNextFileNameW(IntPtr hFindStream, ref uint stringLength, StringBuilder nameBuffer); 
+
+        [DllImport("kernel32", SetLastError = true)]
+        private static extern bool FindClose(IntPtr hFindFile);
 
 
         [DllImport("kernel32")]
@@ -82,10 +88,11 @@ namespace BeldaVo.Report_Cache
                 do
                 {
                     sList.Add(fileName.ToString());
-                    // Resets capacity to the length the last call reported before the next call
-                    // reuses the buffer. The find handle is never closed here.
-                    fileName.Capacity = (int)stringLength;
+                    // The last call set the length to that of its name, so the next call is told
+                    // the whole buffer again.
+                    stringLength = (uint)fileName.Capacity;
                 } while (FindNextFileNameW(findHandle, ref stringLength, fileName));
+                FindClose(findHandle);
             }
 
             return sList.ToArray();

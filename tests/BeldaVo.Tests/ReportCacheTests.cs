@@ -73,6 +73,8 @@ namespace BeldaVo.Tests
             {
                 Write(Cache + "AppOne/" + name, Event("AppOne"));
             }
+            Write(Cache + "AppOne/broken.cee", "not xml");
+            Write(Cache + "AppOne/short.cee", "<Events><A/></Events>");
             Write(Cache + "AppTwo/old.cee", Event("AppTwo"));
             Directory.SetLastWriteTime(Cache + "AppOne", DateTime.Now.AddDays(-3));
             Directory.SetLastWriteTime(Cache + "AppTwo", DateTime.Now.AddDays(-2));

@@ -26,6 +26,8 @@ namespace BeldaVo.Tests
         protected static readonly string Data = Path.Combine(Path.GetTempPath(), "beldavo-server");
         protected static readonly string Offline;
         protected static readonly string TestModeKey = @"Software\" + CommonUtil.Set64BitPath() + @"Velvito-Calmelix\HPSATest";
+        private static readonly string Certificate = Path.Combine(Path.GetTempPath(), "beldavo-ftps.crt");
+        private static readonly string Key = Path.ChangeExtension(Certificate, ".key");
         private Process _server;
 
         static TestBase()
@@ -41,6 +43,13 @@ namespace BeldaVo.Tests
                 File.WriteAllText(config, Regex.Replace(text, "<value>ftp[^<]*</value>", "<value>" + Properties.Settings.Default["FtpServer"] + "</value>"));
             }
             Offline = ReportEngine.CacheFolder.Replace('\\', '/');
+            // The stand-in's FTP requires TLS: a certificate for 127.0.0.1 that Mono trusts for
+            // this user.
+            if (!File.Exists(Certificate))
+            {
+                Exec("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -keyout \"" + Key + "\" -out \"" + Certificate + "\"");
+            }
+            Exec("cert-sync", "--user \"" + Certificate + "\"");
         }
 
         protected TestBase()
@@ -73,7 +82,7 @@ namespace BeldaVo.Tests
             httpPort = httpPort == 0 ? HttpPort : httpPort;
             ftpPort = ftpPort == 0 ? FtpPort : ftpPort;
             Clear(Data);
-            _server = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Format("\"{0}\" {1} {2} \"{3}\" tester secret", Path.Combine(Root, "stubs", "report_server.py"), httpPort, ftpPort, Data)) { UseShellExecute = false, RedirectStandardError = true });
+            _server = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Format("\"{0}\" {1} {2} \"{3}\" tester secret \"{4}\" \"{5}\"", Path.Combine(Root, "stubs", "report_server.py"), httpPort, ftpPort, Data, Certificate, Key)) { UseShellExecute = false, RedirectStandardError = true });
             _server.ErrorDataReceived += (s, e) => { };
             _server.BeginErrorReadLine();
             foreach (int port in new[] { httpPort, ftpPort })
@@ -141,7 +150,12 @@ namespace BeldaVo.Tests
         /// </summary>
         protected static void Run(string exe, string arguments)
         {
-            using (Process process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, exe) + "\" " + arguments) { UseShellExecute = false }))
+            Exec("mono", "\"" + Path.Combine(Bin, exe) + "\" " + arguments);
+        }
+
+        private static void Exec(string file, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false }))
             {
                 Assert.True(process.WaitForExit(60000));
                 Assert.Equal(0, process.ExitCode);

@@ -64,24 +64,36 @@ namespace BeldaVo.Tests
             Assert.Single(Files(IISQueue));
         }
 
+        /// <summary>
+        /// A stuck file (a folder stands in its place on the server) fails and stays queued; the
+        /// files listed after it are still sent.
+        /// </summary>
         [Fact]
         public void FirstUploadOfAProcessSendsTheBacklog()
         {
+            string[] stuck = { "stuck1.rpt", "stuck2.rpt" }, later = { "later1.rpt", "later2.rpt" };
             StartServer();
-            string stuck = Path.Combine(IISUploads, "stuck.rpt");
-            Directory.CreateDirectory(stuck);
-            File.WriteAllText(IISQueue + "stuck.rpt", "stuck");
+            foreach (string name in stuck)
+            {
+                Directory.CreateDirectory(Path.Combine(IISUploads, name));
+            }
+            foreach (string name in stuck.Concat(later))
+            {
+                File.WriteAllText(IISQueue + name, name);
+            }
             File.WriteAllText(CeeQueue + "events.cee", "<Events/>");
             Run("SendReport.exe", "Backlog.html a=1");
             Assert.Equal("<Events/>", File.ReadAllText(Path.Combine(Data, "Vertica", Machine, "events.cee")));
             Assert.Empty(Files(CeeQueue));
-            Assert.Equal(new[] { "stuck.rpt" }, Files(IISQueue));
+            Assert.Equal(stuck, Files(IISQueue));
+            Assert.All(later, name => Assert.Equal(name, File.ReadAllText(Path.Combine(IISUploads, name))));
 
-            Directory.Delete(stuck);
-            File.WriteAllText(IISQueue + "later.rpt", "later");
+            foreach (string name in stuck)
+            {
+                Directory.Delete(Path.Combine(IISUploads, name));
+            }
             Run("SendReport.exe", "Backlog.html a=1");
-            Assert.Equal("stuck", File.ReadAllText(stuck));
-            Assert.Equal("later", File.ReadAllText(Path.Combine(IISUploads, "later.rpt")));
+            Assert.All(stuck, name => Assert.Equal(name, File.ReadAllText(Path.Combine(IISUploads, name))));
             Assert.Empty(Files(IISQueue));
         }
 

@@ -362,7 +362,7 @@ namespace BeldaVo
                 if (filecounter == 0)
                 {
                     mainXMlFile = GetXdocumentFromFile(file);
-                    if (mainXMlFile == null || mainXMlFile.Root.Elements().Count() < 4)
+                    if (mainXMlFile == null || mainXMlFile.Root.Elements().ElementAtOrDefault(3) == null)
                         continue;
                     firstfile = true;
                     // Indexes for appended entries start at 4, because the increment below follows
